@@ -31,16 +31,18 @@ namespace Windows.Security.Credentials
         public static async Task<KeyCredentialRetrievalResult> RequestCreateAsync(string name, KeyCredentialCreationOption option)
         {
             var key = RSA.Create(2048);
-            Directory.CreateDirectory(Path.GetDirectoryName(KeyPath(name))!);
-            await File.WriteAllTextAsync(KeyPath(name), key.ExportPkcs8PrivateKeyPem());
+            var path = KeyPath(name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await File.WriteAllTextAsync(path, key.ExportPkcs8PrivateKeyPem());
             return new(KeyCredentialStatus.Success, new KeyCredential(key));
         }
 
         public static async Task<KeyCredentialRetrievalResult> OpenAsync(string name)
         {
-            if (!File.Exists(KeyPath(name))) return new(KeyCredentialStatus.NotFound, null!);
+            var path = KeyPath(name);
+            if (!File.Exists(path)) return new(KeyCredentialStatus.NotFound, null!);
             var key = RSA.Create();
-            key.ImportFromPem(await File.ReadAllTextAsync(KeyPath(name)));
+            key.ImportFromPem(await File.ReadAllTextAsync(path));
             return new(KeyCredentialStatus.Success, new KeyCredential(key));
         }
 
